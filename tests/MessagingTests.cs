@@ -67,6 +67,9 @@ public class MessagingTests
         reply = host.Receive();
         Assert.Equal("extractError", Type(reply));
         Assert.Equal(id, reply.GetProperty("id").GetString());
+        // A page that yt-dlp can't read is answered with its last error line.
+        host.Send(new { type = "extract", id, url = "http://127.0.0.1:" + port + "/missing.html" });
+        Assert.StartsWith("ERROR", host.Receive().GetProperty("message").GetString());
     }
 
     [Fact]
@@ -79,6 +82,10 @@ public class MessagingTests
         using var server = Host.Serve(folder, port);
         using var host = new Host();
         host.Receive();
+        host.Send(new { type = "downloadLink", id = Guid.NewGuid(), url = "http://127.0.0.1:" + port + "/clip.mpd", format = "9" });
+        var failed = host.ReceiveUntil("downloadFinished")[^1];
+        Assert.False(failed.GetProperty("success").GetBoolean());
+        Assert.StartsWith("ERROR", failed.GetProperty("message").GetString());
         // Representation 0 is the video-only stream of the manifest made above.
         host.Send(new { type = "downloadLink", id = Guid.NewGuid(), url = "http://127.0.0.1:" + port + "/clip.mpd", format = "0", mergeAudio = true });
         var replies = host.ReceiveUntil("downloadFinished");
