@@ -2,8 +2,6 @@ using System.Text.Json;
 
 public class DownloadTests
 {
-    private static string Type(JsonElement message) => message.GetProperty("type").GetString()!;
-
     [Fact]
     public void HlsStreamIsSavedAsMp4()
     {
@@ -17,7 +15,7 @@ public class DownloadTests
         host.Send(new { type = "download", id = Guid.NewGuid(), url = "http://127.0.0.1:" + port + "/clip.m3u8", label = "My clip.mp4", kind = "hls" });
         var replies = host.ReceiveUntil("downloadFinished");
         string file = replies[0].GetProperty("file").GetString()!;
-        Assert.Equal("downloadStarted", Type(replies[0]));
+        Assert.Equal("downloadStarted", Host.Type(replies[0]));
         Assert.StartsWith("My clip-", file);
         Assert.True(replies[^1].GetProperty("success").GetBoolean());
         Assert.Equal(file, replies[^1].GetProperty("file").GetString());
@@ -35,7 +33,7 @@ public class DownloadTests
         foreach (var (badId, url, kind) in new[] { ("not-a-guid", playlist, "hls"), (id, "ftp://127.0.0.1/clip.m3u8", "hls"), (id, playlist, "mp4") })
         {
             host.Send(new { type = "download", id = badId, url, label = "clip", kind });
-            Assert.Equal("downloadError", Type(host.Receive()));
+            Assert.Equal("downloadError", Host.Type(host.Receive()));
         }
         host.Send(new { type = "download", id, url = playlist, label = "clip", kind = "hls" });
         Assert.False(host.ReceiveUntil("downloadFinished")[^1].GetProperty("success").GetBoolean());
@@ -51,7 +49,7 @@ public class DownloadTests
         host.Send(new { type = "openDownloads", id = "not-a-guid" });
         host.Send(new { type = "openDownloads", id });
         var reply = host.Receive();
-        Assert.Equal("downloadsOpened", Type(reply));
+        Assert.Equal("downloadsOpened", Host.Type(reply));
         Assert.Equal(id, reply.GetProperty("id").GetString());
         string folder = Assert.Single(Directory.GetDirectories(Path.Combine(host.Home, "Downloads")));
         // The stand-in runs beside the host; wait until it has named the folder on stderr.

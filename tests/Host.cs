@@ -66,12 +66,14 @@ internal sealed class Host : IDisposable
         return read.Result;
     }
 
+    public static string Type(JsonElement message) => message.GetProperty("type").GetString()!;
+
     /// <summary>Replies up to and including the first of one of the given types.</summary>
     public List<JsonElement> ReceiveUntil(params string[] types)
     {
         var replies = new List<JsonElement>();
         do replies.Add(Receive());
-        while (!types.Contains(replies[^1].GetProperty("type").GetString()));
+        while (!types.Contains(Type(replies[^1])));
         return replies;
     }
 

@@ -3,14 +3,12 @@ using System.Text.Json;
 
 public class MessagingTests
 {
-    private static string Type(JsonElement message) => message.GetProperty("type").GetString()!;
-
     [Fact]
     public void ReadyAtStartAndAgainOnStatus()
     {
         using var host = new Host();
         var ready = host.Receive();
-        Assert.Equal("ready", Type(ready));
+        Assert.Equal("ready", Host.Type(ready));
         Assert.Equal(0, ready.GetProperty("servers").GetArrayLength());
         Assert.Equal(48, ready.GetProperty("password").GetString()!.Length);
         host.Send(new { type = "status" });
@@ -40,12 +38,12 @@ public class MessagingTests
         using var host = new Host();
         host.Receive();
         host.SendRaw(BitConverter.GetBytes(16 * 1024 + 1));
-        Assert.Equal("error", Type(host.Receive()));
+        Assert.Equal("error", Host.Type(host.Receive()));
         var badJson = Encoding.UTF8.GetBytes("{nope");
         host.SendRaw([.. BitConverter.GetBytes(badJson.Length), .. badJson]);
-        Assert.Equal("error", Type(host.Receive()));
+        Assert.Equal("error", Host.Type(host.Receive()));
         host.Send(new { type = "status" });
-        Assert.Equal("ready", Type(host.Receive()));
+        Assert.Equal("ready", Host.Type(host.Receive()));
     }
 
     [Fact]
@@ -58,14 +56,14 @@ public class MessagingTests
         string id = Guid.NewGuid().ToString();
         host.Send(new { type = "extract", id, url = "http://127.0.0.1:" + port + "/index.html" });
         var reply = host.Receive();
-        Assert.Equal("extractResult", Type(reply));
+        Assert.Equal("extractResult", Host.Type(reply));
         var result = reply.GetProperty("result");
         Assert.Equal("direct", result.GetProperty("route").GetString());
         Assert.Equal(["360p", "720p"], result.GetProperty("formats").EnumerateArray().Select(f => f.GetProperty("format_id").GetString()).Order());
 
         host.Send(new { type = "extract", id, url = "http://127.0.0.1:" + port + "/index.html", route = "nowhere" });
         reply = host.Receive();
-        Assert.Equal("extractError", Type(reply));
+        Assert.Equal("extractError", Host.Type(reply));
         Assert.Equal(id, reply.GetProperty("id").GetString());
         // A page that yt-dlp can't read is answered with its last error line.
         host.Send(new { type = "extract", id, url = "http://127.0.0.1:" + port + "/missing.html" });
@@ -89,7 +87,7 @@ public class MessagingTests
         // Representation 0 is the video-only stream of the manifest made above.
         host.Send(new { type = "downloadLink", id = Guid.NewGuid(), url = "http://127.0.0.1:" + port + "/clip.mpd", format = "0", mergeAudio = true });
         var replies = host.ReceiveUntil("downloadFinished");
-        Assert.Contains(replies, r => Type(r) == "downloadProgress");
+        Assert.Contains(replies, r => Host.Type(r) == "downloadProgress");
         Assert.True(replies[^1].GetProperty("success").GetBoolean(), replies[^1].GetRawText());
         string saved = Assert.Single(host.Downloads());
         Assert.Equal(replies[^1].GetProperty("result").GetString(), Path.GetFileName(saved));

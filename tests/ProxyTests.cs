@@ -129,7 +129,7 @@ public class ProxyTests(Tunnel tunnel) : IClassFixture<Tunnel>
         })
         {
             using var host = new Host(config);
-            Assert.Equal("error", host.Receive().GetProperty("type").GetString());
+            Assert.Equal("error", Host.Type(host.Receive()));
             Assert.Equal(2, host.Exit());
         }
     }
