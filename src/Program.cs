@@ -109,9 +109,14 @@ internal static class Program
                 // Native messaging frames start with a 4-byte length in native byte order, so
                 // BitConverter is used rather than a fixed endianness.
                 int length = BitConverter.ToInt32(header);
-                // 2 bytes is the smallest JSON object ("{}"). Anything outside 2..16384 ends this
-                // message with an error reply, and the loop keeps reading.
-                if (length is < 2 or > 16 * 1024) throw new InvalidDataException("Native message exceeds size limit");
+                // 2 bytes is the smallest JSON object ("{}"). Anything outside 2..16384 is read and
+                // dropped, so the next header starts where it should, and gets an error reply.
+                if (length is < 2 or > 16 * 1024)
+                {
+                    for (int left = length; left > 0; left -= 16 * 1024)
+                        await Input.ReadExactlyAsync(new byte[Math.Min(left, 16 * 1024)], Stop.Token);
+                    throw new InvalidDataException("Native message exceeds size limit");
+                }
                 var body = new byte[length];
                 await Input.ReadExactlyAsync(body, Stop.Token);
                 using var doc = JsonDocument.Parse(body);

@@ -37,7 +37,8 @@ public class MessagingTests
     {
         using var host = new Host();
         host.Receive();
-        host.SendRaw(BitConverter.GetBytes(16 * 1024 + 1));
+        var tooLong = Encoding.UTF8.GetBytes("{\"type\":\"status\",\"pad\":\"" + new string('x', 16 * 1024) + "\"}");
+        host.SendRaw([.. BitConverter.GetBytes(tooLong.Length), .. tooLong]);
         Assert.Equal("error", Host.Type(host.Receive()));
         var badJson = Encoding.UTF8.GetBytes("{nope");
         host.SendRaw([.. BitConverter.GetBytes(badJson.Length), .. badJson]);
