@@ -225,9 +225,11 @@ internal static class Program
         string safeName = new(label.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || char.IsControl(ch) ? '_' : ch).ToArray());
         safeName = safeName.Trim().Trim('.');
         if (safeName.Length > 100) safeName = safeName[..100];
-        // This strips a trailing extension from the label, for example "clip.mp4" becomes "clip".
+        // This strips a trailing extension from the label, for example "clip.mp4" becomes "clip";
+        // a dot followed by more title text, as in "Dr. Who", is kept.
         // A label that becomes blank falls back to "Sentinel Video".
-        safeName = Path.GetFileNameWithoutExtension(safeName);
+        if (Path.GetExtension(safeName) is { Length: <= 5 } extension && extension.Skip(1).All(char.IsLetterOrDigit))
+            safeName = Path.GetFileNameWithoutExtension(safeName);
         if (string.IsNullOrWhiteSpace(safeName)) safeName = "Sentinel Video";
         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "Sentinel Videos");
         Directory.CreateDirectory(folder);
