@@ -499,7 +499,8 @@ internal static class Program
     private static Task WriteText(Stream s, string value, CancellationToken ct) => s.WriteAsync(Encoding.ASCII.GetBytes(value), ct).AsTask();
     private static async Task Fail(Stream stream, int status, CancellationToken ct)
     {
-        string reason = status == 407 ? "Proxy Authentication Required" : status == 403 ? "Forbidden" : "Bad Gateway";
+        string reason = status == 407 ? "Proxy Authentication Required" : status == 403 ? "Forbidden" :
+            status == 400 ? "Bad Request" : status == 405 ? "Method Not Allowed" : "Bad Gateway";
         string body = "HTTP/1.1 " + status + " " + reason + "\r\nConnection: close\r\nContent-Length: 0\r\n" +
             (status == 407 ? "Proxy-Authenticate: Basic realm=\"Sentinel Browser\"\r\n" : "") + "\r\n";
         await WriteText(stream, body, ct);
