@@ -417,7 +417,7 @@ internal static class Program
                     // The pin alone would accept an expired certificate, so the validity window is
                     // checked separately in UTC.
                     if (now < certificate2.NotBefore.ToUniversalTime() || now > certificate2.NotAfter.ToUniversalTime()) return false;
-                    return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                    return CryptographicOperations.FixedTimeEquals(
                         certificate2.GetCertHash(HashAlgorithmName.SHA256), expectedPin);
                 };
             }
