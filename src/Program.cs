@@ -264,10 +264,9 @@ internal static class Program
                 {
                     if (line.StartsWith("total_size=", StringComparison.Ordinal) && watch.ElapsedMilliseconds - latest >= 750)
                     {
-                        long bytes = 0;
                         // A line that fails to parse leaves bytes at 0, which is reported as
                         // "Unknown". For example, 5242880 bytes gives "5.0 MiB".
-                        long.TryParse(line["total_size=".Length..], out bytes);
+                        long.TryParse(line["total_size=".Length..], out long bytes);
                         var progress = new
                         {
                             step = "downloading",
